@@ -9,6 +9,7 @@ namespace GenericHid
    using System.Linq;
    using System.Threading.Tasks;
    using System;
+   using System.Runtime.InteropServices.WindowsRuntime;
    using System.Threading;
 
    public class MyBLEClass
@@ -156,6 +157,7 @@ namespace GenericHid
                   try
                   {
                      bluetoothLEDevice = await BluetoothLEDevice.FromBluetoothAddressAsync(address);
+                     bluetoothLEDevice.ConnectionStatusChanged += OnConnectionStatusChanged;
 
                      // If device has been connected, flush the previous device and replaced with new device
                      if (bluetoothLEDeviceCollection.ContainsKey(address))
@@ -333,31 +335,7 @@ namespace GenericHid
                GattDeviceServicesResult serviceResult = await bluetoothLEDevice.GetGattServicesAsync();
                if (serviceResult.Status == GattCommunicationStatus.Success)
                {
-                  foreach (GattDeviceService service in serviceResult.Services)
-                  {
-                     GattCharacteristicsResult characteristicResult = await service.GetCharacteristicsForUuidAsync(uuid);
-
-                     // Find the matched UUID of Characteristic
-                     if (characteristicResult.Status == GattCommunicationStatus.Success)
-                     {
-                        // Read Characteristics
-                        if(characteristicResult.Characteristics.Count > 0)
-                        {
-                           Console.Write("\r\n   Characteristic Read Data: ");
-                           GattReadResult id = await characteristicResult.Characteristics[0].ReadValueAsync();
-                           if (id.Status == GattCommunicationStatus.Success)
-                           {
-                              var reader = id.Value;
-                              byte[] buf = reader.ToArray();
-
-                              Console.Write(HexString(buf, " "));
-                              // Return named characteristic value
-                              return buf;
-                           }
-                           Console.Write("\r\n");
-                        }
-                     }
-                  }
+                  return await ReadValue(serviceResult.Services, uuid);
                }
             }
          }
@@ -369,6 +347,28 @@ namespace GenericHid
       {
          foreach (GattDeviceService service in services)
          {
+            GattCharacteristicsResult characteristicResult = await service.GetCharacteristicsForUuidAsync(uuid);
+
+            // Find the matched UUID of Characteristic
+            if (characteristicResult.Status == GattCommunicationStatus.Success)
+            {
+               // Read Characteristics
+               if(characteristicResult.Characteristics.Count > 0)
+               {
+                  Console.Write("\r\n   Characteristic Read Data: ");
+                  GattReadResult id = await characteristicResult.Characteristics[0].ReadValueAsync();
+                  if (id.Status == GattCommunicationStatus.Success)
+                  {
+                     var reader = id.Value;
+                     byte[] buf = reader.ToArray();
+
+                     Console.Write(HexString(buf, " "));
+                     // Return named characteristic value
+                     return buf;
+                  }
+                  Console.Write("\r\n");
+               }
+            }
          }
          return null;
       }
@@ -462,6 +462,13 @@ namespace GenericHid
             bluetoothLEDevice = bluetoothLEDeviceCollection[address];
             if (bluetoothLEDevice != null)
             {
+               foreach (Dictionary<Guid, GattCharacteristic> characteristics in BluetoothLEServiceCharacteristicCollection[address].Values)
+               {
+                  if (characteristics.ContainsKey(uuid) && await characteristics[uuid].WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.None) == GattCommunicationStatus.Success)
+                  {
+                     characteristics[uuid].ValueChanged -= OnCharacteristicValueChanged;
+                  }
+               }
             }
          }
       }
