@@ -266,7 +266,7 @@ namespace KSNClass
                 }
                 else
                 {
-                    p = pi;
+                    p = new ProductInfo { Id = pi.Id, Name = pi.Name, Sequencer = pi.Sequencer };
                     p.SNlast = "";
                     p.Date = new DateTime();
                     pis.Add(p);
@@ -302,7 +302,7 @@ namespace KSNClass
                 }
                 else
                 {
-                    siSec = siMaster;
+                    siSec = new SequencerInfo { Id = siMaster.Id, Category = siMaster.Category, Algorithm = siMaster.Algorithm, Init = siMaster.Init };
                     siSec.BatchWeek = 0;
                     siSec.Sequence = "0";
                     siSec.Date = new DateTime();
