@@ -6,7 +6,7 @@ namespace GenericHid
    // A message box that closes by itself after a few seconds, or at OK.
    public static class AutoClosingMessageBox
    {
-      public static int Timeout = 3000;
+      private const int Timeout = 3000;
 
       public static void Show(string text, string caption = "")
       {

@@ -18,7 +18,7 @@ namespace NorvoDor
         // Constructor object:
         public Serial()
         {
-
+            sp.DataReceived += DataReceivedHandler;
         }
 
         // Destructor
@@ -176,7 +176,7 @@ namespace NorvoDor
             // Add to the incoming data at all times
             if (sp.IsOpen)
             {
-                incoming_data += sp.ReadExisting();
+                if (sp.BytesToRead > 0) incoming_data += sp.ReadExisting(); // Mono's ReadExisting throws TimeoutException when nothing is waiting
                 int nlPos = incoming_data.IndexOf("\n");
                 if (nlPos >= 0)
                 {
@@ -198,7 +198,7 @@ namespace NorvoDor
             // Add to the incoming data at all times
             if (sp.IsOpen)
             {
-                incoming_data += sp.ReadExisting();
+                if (sp.BytesToRead > 0) incoming_data += sp.ReadExisting(); // Mono's ReadExisting throws TimeoutException when nothing is waiting
 
                 if (incoming_data.Length > 0)
                 {
