@@ -342,8 +342,11 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 
       public Task<GattCommunicationStatus> WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue value)
       {
-         GattCommunicationStatus status = value == GattClientCharacteristicConfigurationDescriptorValue.None ? Check((GattCharacteristicProperties)~0)
-            : Check(value == GattClientCharacteristicConfigurationDescriptorValue.Notify ? GattCharacteristicProperties.Notify : GattCharacteristicProperties.Indicate);
+         // only a characteristic that can notify or indicate has the descriptor; each value needs its own property
+         GattCharacteristicProperties needed = value == GattClientCharacteristicConfigurationDescriptorValue.Notify ? GattCharacteristicProperties.Notify
+            : value == GattClientCharacteristicConfigurationDescriptorValue.Indicate ? GattCharacteristicProperties.Indicate
+            : GattCharacteristicProperties.Notify | GattCharacteristicProperties.Indicate;
+         GattCommunicationStatus status = Check(needed);
          if (status == GattCommunicationStatus.Success) configuration = value;
          return Task.FromResult(status);
       }
