@@ -119,7 +119,10 @@ namespace Windows.Devices.Bluetooth
    public class BluetoothLEDevice : IDisposable
    {
       readonly SimulatedPeripheral peripheral;
-      public BluetoothConnectionStatus ConnectionStatus { get; private set; }
+      BluetoothConnectionStatus status;
+      bool disposed;
+      // a disposed device, as a closed WinRT object, throws ObjectDisposedException
+      public BluetoothConnectionStatus ConnectionStatus => disposed ? throw new ObjectDisposedException(nameof(BluetoothLEDevice)) : status;
       public string Name => peripheral.Name;
       public ulong BluetoothAddress => peripheral.Address;
       public DeviceInformation DeviceInformation { get; }
@@ -151,22 +154,23 @@ namespace Windows.Devices.Bluetooth
       // Asking for the services opens the connection.
       public Task<GattDeviceServicesResult> GetGattServicesAsync()
       {
+         if (disposed) throw new ObjectDisposedException(nameof(BluetoothLEDevice));
          if (!peripheral.InRange)
             return Task.FromResult(new GattDeviceServicesResult { Status = GattCommunicationStatus.Unreachable, Services = new List<GattDeviceService>() });
          SetStatus(BluetoothConnectionStatus.Connected);
          return Task.FromResult(new GattDeviceServicesResult { Status = GattCommunicationStatus.Success, Services = peripheral.Services.ToList() });
       }
 
-      void SetStatus(BluetoothConnectionStatus status)
+      void SetStatus(BluetoothConnectionStatus value)
       {
-         if (ConnectionStatus == status) return;
-         ConnectionStatus = status;
+         if (disposed || status == value) return;
+         status = value;
          ConnectionStatusChanged?.Invoke(this, null);
       }
 
       public void Dispose()
       {
-         ConnectionStatus = BluetoothConnectionStatus.Disconnected;
+         disposed = true;
          ConnectionStatusChanged = null;
       }
    }

@@ -228,6 +228,7 @@ namespace KSNClass
                     btn = MessageBoxButtons.OKCancel;
                     rslt = MessageBox.Show("Master KSN flash drive is not plugged in.\n\rPlease reinsert the MASTER #1 flash drive.", "Serialization", btn, MessageBoxIcon.Error);
                     if (rslt == DialogResult.Cancel) return null;
+                    continue;
                 }
                 if (MultipleNonEmpty == 1) break;
                 btn = MessageBoxButtons.RetryCancel;
@@ -422,8 +423,8 @@ namespace KSNClass
         public static bool IsMasterKsnAvail()
         {
             // Find any instances of KSN Master flash drive in operation
-            List<FlashDrive> fds = GetFlashDrives();
-            foreach (FlashDrive fd in FlashDriveCollection)
+            List<FlashDrive> fds = FlashDriveCollection = GetFlashDrives();
+            foreach (FlashDrive fd in fds)
             {
                 if (IsFlashKsn(fd.DriveLetter))
                 {
@@ -442,6 +443,7 @@ namespace KSNClass
 
             while (true)
             {
+                FlashDriveCollection = GetFlashDrives();
                 int MultipleEmpty = 0;
                 foreach (FlashDrive fd in FlashDriveCollection)
                 {
@@ -563,7 +565,7 @@ namespace KSNClass
         {
             if (DriveLetter == null) return EquipCollection[0].Id;
             foreach (FlashDrive fd in FlashDriveCollection)
-                if (fd.DriveLetter == DriveLetter) return fd.EquipId.Trim(new char[] { '0' });
+                if (fd.DriveLetter == DriveLetter) return fd.EquipId.TrimStart(new char[] { '0' });
             return null;
         }
         private static void SetDriveEquipId(string DriveLetter, string EquipId)
@@ -1139,7 +1141,7 @@ namespace KSNClass
                 foreach (string f in a)
                 {
                     string f1 = Path.GetFileName(f);
-                    if ((f1.Substring(0, 2) == "EQ" && f1.Substring(3, 5) == "_LOG_") || (f1.Substring(0, 4) == "LOG_"))
+                    if ((f1.Substring(0, 2) == "EQ" && f1.Substring(f1.IndexOf('_'), 5) == "_LOG_") || (f1.Substring(0, 4) == "LOG_"))
                     {
                         bool x = false;
                         for (int i = 0; i < b.Length; i++)

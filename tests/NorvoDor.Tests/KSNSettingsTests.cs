@@ -134,7 +134,11 @@ namespace NorvoDor.Tests
             Assert.False(Directory.Exists("E:/KSNDIR"));
 
             new KSNClass.DriveInfo("E:").VolumeLabel = "";
-            using (Answer("Ignore", "test-only-password"))
+            Directory.Delete("E:", true);
+            var insert = new Timer { Interval = 100 };
+            insert.Tick += (s, e) => { if (Application.OpenForms.Count > 0) { insert.Stop(); Insert("E"); } };
+            insert.Start();
+            using (Answer("Ignore", "test-only-password", "Retry", "Cancel"))
                 Assert.True(KSNSettings.OpenKsn(true, true));
             Assert.Equal("KSN_1", new KSNClass.DriveInfo("E:").VolumeLabel);
             Assert.Equal("1", KSNSettings.EquipCollection[0].Id);
@@ -176,8 +180,8 @@ namespace NorvoDor.Tests
             Assert.Equal("KSN_2", new KSNClass.DriveInfo("F:").VolumeLabel);
             Assert.Equal("N10", KSNSettings.GetProducts("F:")[0].Name);
 
-            Assert.Equal("F:", KSNSettings.FindSecondaryKsnDrive());
             Assert.True(KSNSettings.IsMasterKsnAvail());
+            Assert.Equal("F:", KSNSettings.FindSecondaryKsnDrive());
             Assert.Equal("", KSNSettings.GetSyncRequiredDrives());
             KSNSettings.SyncRequired();
             Assert.Equal("2", KSNSettings.GetSyncRequiredDrives());
@@ -188,6 +192,33 @@ namespace NorvoDor.Tests
                 Assert.Null(KSNSettings.InitSecondaryKsnDrive("3", "Line 3"));
             using (Answer("OK", "Cancel"))
                 Assert.Null(KSNSettings.InitSecondaryKsnDrive("3", "Line 3"));
+
+            Directory.Move("E:", "H:");
+            Assert.True(KSNSettings.IsMasterKsnAvail());
+            Directory.Move("H:", "master");
+            Insert("G");
+            using (Answer("OK", "OK", "Cancel"))
+                Assert.Null(KSNSettings.InitSecondaryKsnDrive("3", "Line 3"));
+            Assert.False(Directory.Exists("G:/KSNDIR"));
+        }
+
+        [Fact]
+        public void SecondaryDriveTenKeepsItsOwnSequenceAndLogs()
+        {
+            OpenMaster("N10");
+            Insert("F");
+            using (Answer("OK"))
+                Assert.Equal("F:", KSNSettings.InitSecondaryKsnDrive("10", "Line 10"));
+            Assert.True(KSNSettings.CloseKsn());
+            Directory.Delete("E:", true);
+            KSNSettings.ResetAllData();
+
+            Assert.True(KSNSettings.OpenKsn(true));
+            Assert.Equal("10", KSNSettings.EquipCollection[0].Id);
+            Assert.NotNull(KSNSettings.GetNewSerialNumber("N10"));
+            Assert.True(KSNSettings.CloseKsn());
+            Assert.Equal("1000", DriveSequence("F:", "2"));
+            Assert.Contains(",10,KSNSettings,KSN Dataset Loaded,Line 10,10,", File.ReadAllText(Path.Combine(LocalKsnDir, "LogDataset.csv")));
         }
 
         [Fact]

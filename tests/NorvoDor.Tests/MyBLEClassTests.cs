@@ -87,12 +87,37 @@ namespace NorvoDor.Tests
         }
 
         [Fact]
-        public async Task ConnectingToAnAddressWithNoDeviceFails()
+        public async Task ConnectRetriesUntilTheDeviceIsInRange()
         {
             await ble.ConnectDeviceByAddress(0x42, 2);
-            Assert.Contains("ConnectDeviceByAddress Exception", output.ToString());
             Assert.Null(await ble.ReadValueByUUID(0x43, Name));
             Assert.Null(await ble.ReadValueByUUID(0x43, new Guid("00001800-0000-1000-8000-00805f9b34fb"), Name));
+            Task later = Task.Delay(300).ContinueWith(_ => door.EnterRange());
+            await ble.ConnectDeviceByAddress(Address, 3);
+            await later;
+            Assert.Equal(0x76, wakeUp.Value[0]);
+            Assert.DoesNotContain("ConnectDeviceByAddress Exception", output.ToString());
+        }
+
+        [Fact]
+        public async Task ReconnectAfterADisconnectAndAfterAnotherDevice()
+        {
+            await Connect();
+            door.LeaveRange();
+            wakeUp.Send(new byte[0]);
+            await Connect();
+            Assert.Equal(0x76, wakeUp.Value[0]);
+
+            var gate = new SimulatedPeripheral("Gate", 0x2222);
+            gate.EnterRange();
+            await ble.ConnectDeviceByAddress(0x2222, 1);
+            gate.LeaveRange();
+            Assert.Null(await ble.ReadValueByUUID(Address, Name));
+            wakeUp.Send(new byte[0]);
+            await Connect();
+            Assert.Equal(0x76, wakeUp.Value[0]);
+            Assert.Equal(new byte[] { 0x44, 0x6F }, await ble.ReadValueByUUID(Address, Name));
+            Assert.DoesNotContain("ConnectDeviceByAddress Exception", output.ToString());
         }
 
         [Fact]

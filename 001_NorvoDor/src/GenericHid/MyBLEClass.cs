@@ -132,6 +132,11 @@ namespace GenericHid
 
       async Task<Boolean> ClearBluetoothLEDeviceAsync()
       {
+         if (bluetoothLEDevice != null)
+         {
+            bluetoothLEDeviceCollection.Remove(bluetoothLEDevice.BluetoothAddress);
+            BluetoothLEServiceCharacteristicCollection.Remove(bluetoothLEDevice.BluetoothAddress);
+         }
          bluetoothLEDevice?.Dispose();
          bluetoothLEDevice = null;
          return true;
@@ -157,6 +162,8 @@ namespace GenericHid
                   try
                   {
                      bluetoothLEDevice = await BluetoothLEDevice.FromBluetoothAddressAsync(address);
+                     // No device answers at this address: wait 1 second and retry
+                     if (bluetoothLEDevice == null) { await PutTaskDelay(); continue; }
                      bluetoothLEDevice.ConnectionStatusChanged += OnConnectionStatusChanged;
 
                      // If device has been connected, flush the previous device and replaced with new device
@@ -315,7 +322,7 @@ namespace GenericHid
                      }
                   }
                }
-               BluetoothLEServiceCharacteristicCollection.Add(address, serviceCharacteristic);
+               BluetoothLEServiceCharacteristicCollection[address] = serviceCharacteristic;
             }
          }
          else
