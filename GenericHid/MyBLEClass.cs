@@ -171,7 +171,7 @@ namespace GenericHid
                      {
                         bluetoothLEDeviceCollection[address] = bluetoothLEDevice;
                      }
-                     // Device is connected for the firsr time
+                     // Device is connected for the first time
                      else
                      {
                         bluetoothLEDeviceCollection.Add(address, bluetoothLEDevice);
@@ -269,9 +269,9 @@ namespace GenericHid
       public string HexAddress(UInt64 address)
       {
          string ret = "";
-         byte[] va = BitConverter.GetBytes(address);
-         foreach (byte vb in va)
-            ret += vb.ToString("X2") + ":";
+         byte[] bytes = BitConverter.GetBytes(address);
+         foreach (byte b in bytes)
+            ret += b.ToString("X2") + ":";
          if (ret.Length > 0)
             ret = ret.Substring(0, ret.Length - 1);
 
@@ -304,8 +304,7 @@ namespace GenericHid
                {
                   foreach (GattDeviceService service in services.Services)
                   {
-                     Guid ServiceUuid = service.Uuid;
-                     Console.Write("service: " + ServiceUuid.ToString() + "\r\n");
+                     Console.Write("service: " + service.Uuid.ToString() + "\r\n");
                      GattCharacteristicsResult characteristics = await service.GetCharacteristicsAsync();
                      if (characteristics.Status == GattCommunicationStatus.Success)
                      {
@@ -313,9 +312,8 @@ namespace GenericHid
                         foreach (GattCharacteristic c in characteristics.Characteristics)
                         {
                            charUuids.Add(c.Uuid, c);
-                           string property = c.CharacteristicProperties.ToString();
 
-                           Console.Write("\tchar: " + c.Uuid.ToString() + " | property: " + property + "\r\n" );
+                           Console.Write("\tchar: " + c.Uuid.ToString() + " | property: " + c.CharacteristicProperties.ToString() + "\r\n" );
                            
                         }
                         serviceCharacteristic.Add(service.Uuid, charUuids);
@@ -363,11 +361,10 @@ namespace GenericHid
                if(characteristicResult.Characteristics.Count > 0)
                {
                   Console.Write("\r\n   Characteristic Read Data: ");
-                  GattReadResult id = await characteristicResult.Characteristics[0].ReadValueAsync();
-                  if (id.Status == GattCommunicationStatus.Success)
+                  GattReadResult readResult = await characteristicResult.Characteristics[0].ReadValueAsync();
+                  if (readResult.Status == GattCommunicationStatus.Success)
                   {
-                     var reader = id.Value;
-                     byte[] buf = reader.ToArray();
+                     byte[] buf = readResult.Value.ToArray();
 
                      Console.Write(HexString(buf, " "));
                      // Return named characteristic value
@@ -392,12 +389,11 @@ namespace GenericHid
 
                if (readResult.Status == GattCommunicationStatus.Success)
                {
-                  var reader = readResult.Value;
-                  byte[] input2 = reader.ToArray();
+                  byte[] buf = readResult.Value.ToArray();
                   Console.Write("Characteristic Read Data: ");
-                  Console.Write(HexString(input2, " "));
+                  Console.Write(HexString(buf, " "));
                   Console.Write("\r\n");
-                  return input2;
+                  return buf;
                }
                else
                {
