@@ -92,26 +92,25 @@ namespace NorvoDor
         private List<string> ComPortNames(String vid, String pid)
         {
             String pattern = String.Format("^VID_{0}.PID_{1}", vid, pid);
-            Regex _rx = new Regex(pattern, RegexOptions.IgnoreCase);
+            Regex rx = new Regex(pattern, RegexOptions.IgnoreCase);
             List<string> comports = new List<string>();
-            RegistryKey rk = Registry.LocalMachine;
-            RegistryKey rsk = rk.OpenSubKey("SYSTEM\\CurrentControlSet\\Enum");
-            foreach (String s3 in rsk.GetSubKeyNames())
+            RegistryKey enumKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Enum");
+            foreach (String enumerator in enumKey.GetSubKeyNames())
             {
-                RegistryKey rsk2 = rsk.OpenSubKey(s3);
-                foreach (String s in rsk2.GetSubKeyNames())
+                RegistryKey enumeratorKey = enumKey.OpenSubKey(enumerator);
+                foreach (String device in enumeratorKey.GetSubKeyNames())
                 {
-                    Match m = _rx.Match(s);
+                    Match m = rx.Match(device);
                     if (m.Success)
                     {
-                        RegistryKey rsk3 = rsk2.OpenSubKey(s);
-                        foreach (String s2 in rsk3.GetSubKeyNames())
+                        RegistryKey deviceKey = enumeratorKey.OpenSubKey(device);
+                        foreach (String instance in deviceKey.GetSubKeyNames())
                         {
-                            RegistryKey rsk4 = rsk3.OpenSubKey(s2);
-                            RegistryKey rsk5 = rsk4.OpenSubKey("Device Parameters");
-                            if (rsk5 != null)
+                            RegistryKey instanceKey = deviceKey.OpenSubKey(instance);
+                            RegistryKey parametersKey = instanceKey.OpenSubKey("Device Parameters");
+                            if (parametersKey != null)
                             {
-                                string portname = (string)rsk5.GetValue("PortName");
+                                string portname = (string)parametersKey.GetValue("PortName");
                                 if (portname != null)
                                 {
                                     comports.Add(portname);
