@@ -146,9 +146,7 @@ namespace KSNClass
                     {
                         string[] folders = Directory.GetDirectories(fd.RootDirectory);
                         if (folders.Length != 1) return false;
-                        FileInfo fi = new FileInfo(folders[0]);
-                        string name = fi.Name;
-                        if (name != "System Volume Information") return false;
+                        if (new FileInfo(folders[0]).Name != "System Volume Information") return false;
                         string[] files = Directory.GetFiles(fd.RootDirectory);
                         if (files.Length == 0) return true;
                         return false;
@@ -174,8 +172,7 @@ namespace KSNClass
         {
             if (!IsValidKsn) return null;
             if (ProductName == null) return null;
-            string s = BuildSerialNumber(null, ProductName);
-            return s;
+            return BuildSerialNumber(null, ProductName);
         }
         public static bool IsValidSn(string Sn)
         {
@@ -320,11 +317,11 @@ namespace KSNClass
 
             for (int j = 0; j < EquipCollection.Count; j++)
             {
-                EquipInfo ei2 = EquipCollection[j];
-                if (ei2.Id == ei.Id)
+                EquipInfo eiMaster = EquipCollection[j];
+                if (eiMaster.Id == ei.Id)
                 {
-                    ei2.Sync = ei.Sync;
-                    ei2.Guid = ei.Guid;
+                    eiMaster.Sync = ei.Sync;
+                    eiMaster.Guid = ei.Guid;
                     break;
                 }
             }
@@ -479,7 +476,7 @@ namespace KSNClass
                             DialogResult rslt = MessageBox.Show("Possibly empty flash drive found, but it has a label.\n\rIs it truly empty?\n\rPlease try again with EMPTY, UNLABELED flash drive.", "Serialization", btn, MessageBoxIcon.Exclamation);
                             return null;
                         }
-                        if (!ChangeVolumeLabel(DriveLetter, "KSN_" + EquipId.ToString().Trim())) return null;
+                        if (!ChangeVolumeLabel(DriveLetter, "KSN_" + EquipId.Trim())) return null;
                         DirectoryInfo di = new DirectoryInfo(GetKsnPath(DriveLetter));
                         if (di.Exists) return null;
                         di.Create();
@@ -605,16 +602,15 @@ namespace KSNClass
         {
             if (DriveLetter == null) return null;
             string s = null;
-            string guid = null;
             string FullPath = DriveLetter + Path.DirectorySeparatorChar.ToString()
                                                + "System Volume Information"
                                                + Path.DirectorySeparatorChar.ToString()
                                                + "IndexerVolumeGUID";
             try
             {
-                using (StreamReader iv = new StreamReader(FullPath, Encoding.Unicode))
+                using (StreamReader reader = new StreamReader(FullPath, Encoding.Unicode))
                 {
-                    s = iv.ReadLine();
+                    s = reader.ReadLine();
                     int pos = s.IndexOf('{');
                     if (pos >= 0)
                     {
@@ -622,8 +618,7 @@ namespace KSNClass
                         pos = s.LastIndexOf('}');
                         if (pos >= 0)
                         {
-                            guid = s.Substring(0, pos + 1); ;
-                            return guid;
+                            return s.Substring(0, pos + 1);
                         }
                     }
                 }
@@ -670,16 +665,16 @@ namespace KSNClass
                     foreach (SequencerInfo ksnseq in ksnseqs)
                     {
                         bool found = false;
-                        foreach (SequencerInfo ksnseq2 in SequencerCollection)
+                        foreach (SequencerInfo driveseq in SequencerCollection)
                         {
-                            if (ksnseq.Id == ksnseq2.Id)
+                            if (ksnseq.Id == driveseq.Id)
                             {
                                 found = true;
-                                if (ksnseq2.Sequence == "") ksnseq2.Sequence = "0";
-                                if (Convert.ToInt32(ksnseq.Sequence) > Convert.ToInt32(ksnseq2.Sequence))
+                                if (driveseq.Sequence == "") driveseq.Sequence = "0";
+                                if (Convert.ToInt32(ksnseq.Sequence) > Convert.ToInt32(driveseq.Sequence))
                                 {
-                                    ksnseq2.Sequence = ksnseq.Sequence;
-                                    ksnseq2.Date = ksnseq.Date;
+                                    driveseq.Sequence = ksnseq.Sequence;
+                                    driveseq.Date = ksnseq.Date;
                                 }
                             }
                         }
@@ -694,15 +689,15 @@ namespace KSNClass
                     foreach (ProductInfo ksnprod in ksnprods)
                     {
                         bool found = false;
-                        foreach (ProductInfo ksnprod2 in ProductCollection)
+                        foreach (ProductInfo driveprod in ProductCollection)
                         {
-                            if (ksnprod.Id == ksnprod2.Id)
+                            if (ksnprod.Id == driveprod.Id)
                             {
                                 found = true;
-                                if (ksnprod.SNlast != ksnprod2.SNlast)
+                                if (ksnprod.SNlast != driveprod.SNlast)
                                 {
-                                    ksnprod2.SNlast = ksnprod.SNlast;
-                                    ksnprod2.Date = ksnprod.Date;
+                                    driveprod.SNlast = ksnprod.SNlast;
+                                    driveprod.Date = ksnprod.Date;
                                 }
                             }
                         }
@@ -720,11 +715,7 @@ namespace KSNClass
                     }
                     else
                     {
-                        FileInfo si = new FileInfo(fullname);
-                        long sl = si.Length;
-                        FileInfo ti = new FileInfo(TargetFile);
-                        long tl = ti.Length;
-                        if (sl != tl)
+                        if (new FileInfo(fullname).Length != new FileInfo(TargetFile).Length)
                         {
                             File.Delete(TargetFile);
                             File.Copy(fullname, TargetFile);
@@ -744,9 +735,9 @@ namespace KSNClass
             List<EquipInfo> equips = new List<EquipInfo>();
             try
             {
-                using (StreamReader iv = new StreamReader(FullPath))
+                using (StreamReader reader = new StreamReader(FullPath))
                 {
-                    while ((s = iv.ReadLine()) != null)
+                    while ((s = reader.ReadLine()) != null)
                     {
                         EquipInfo ei = new EquipInfo();
                         string[] Fields = s.Split(',');
@@ -776,7 +767,7 @@ namespace KSNClass
             string FullPath = Path.Combine(GetKsnPath(DriveLetter), "Equip.ksn");
             try
             {
-                using (StreamWriter iv = new StreamWriter(FullPath, false))
+                using (StreamWriter writer = new StreamWriter(FullPath, false))
                 {
                     for (int i = 0; i < EquipCollection.Count; i++)
                     {
@@ -786,7 +777,7 @@ namespace KSNClass
                             break;
                         }
                         s = ei.Id + "," + ei.Name + "," + (ei.Sync ? "True" : "False") + "," + ei.Guid;
-                        iv.WriteLine(s);
+                        writer.WriteLine(s);
                     }
                 }
                 SetDriveEquipId(DriveLetter, EquipCollection[0].Id);
@@ -807,9 +798,9 @@ namespace KSNClass
             List<ProductInfo> prods = new List<ProductInfo>();
             try
             {
-                using (StreamReader iv = new StreamReader(FullPath))
+                using (StreamReader reader = new StreamReader(FullPath))
                 {
-                    while ((s = iv.ReadLine()) != null)
+                    while ((s = reader.ReadLine()) != null)
                     {
                         ProductInfo pi = new ProductInfo();
                         string[] Fields = s.Split(',');
@@ -838,17 +829,17 @@ namespace KSNClass
             string FullPath = GetKsnPathFileName(DriveLetter, "Product.ksn");
             try
             {
-                using (StreamWriter iv = new StreamWriter(FullPath, false))
+                using (StreamWriter writer = new StreamWriter(FullPath, false))
                 {
                     for (int i = 0; i < ProdCollection.Count; i++)
                     {
-                        ProductInfo ei = ProdCollection[i];
-                        if (ei.Id == null)
+                        ProductInfo pi = ProdCollection[i];
+                        if (pi.Id == null)
                         {
                             break;
                         }
-                        s = ei.Id + "," + ei.Name + "," + ei.Sequencer + "," + ei.SNlast + "," + (Convert.ToInt64(ei.Date.ToBinary()).ToString());
-                        iv.WriteLine(s);
+                        s = pi.Id + "," + pi.Name + "," + pi.Sequencer + "," + pi.SNlast + "," + pi.Date.ToBinary().ToString();
+                        writer.WriteLine(s);
                     }
                 }
                 IsDriveSync = false;
@@ -867,9 +858,9 @@ namespace KSNClass
             List<SequencerInfo> seqs = new List<SequencerInfo>();
             try
             {
-                using (StreamReader ip = new StreamReader(FullPath))
+                using (StreamReader reader = new StreamReader(FullPath))
                 {
-                    while ((s = ip.ReadLine()) != null)
+                    while ((s = reader.ReadLine()) != null)
                     {
                         SequencerInfo si = new SequencerInfo();
                         string[] Fields = s.Split(',');
@@ -901,17 +892,17 @@ namespace KSNClass
             try
             {
                 InsureKsnDir(DriveLetter);
-                using (StreamWriter iv = new StreamWriter(FullPath, false))
+                using (StreamWriter writer = new StreamWriter(FullPath, false))
                 {
                     for (int i = 0; i < SeqCollection.Count; i++)
                     {
-                        SequencerInfo ei = SeqCollection[i];
-                        if (ei.Id == null)
+                        SequencerInfo si = SeqCollection[i];
+                        if (si.Id == null)
                         {
                             break;
                         }
-                        s = ei.Id + "," + ei.Category + "," + ei.Algorithm + "," + ei.Init + "," + ei.BatchWeek.ToString() + "," + ei.Sequence + "," + (Convert.ToInt64(ei.Date.ToBinary()).ToString());
-                        iv.WriteLine(s);
+                        s = si.Id + "," + si.Category + "," + si.Algorithm + "," + si.Init + "," + si.BatchWeek.ToString() + "," + si.Sequence + "," + si.Date.ToBinary().ToString();
+                        writer.WriteLine(s);
                     }
                 }
                 IsDriveSync = false;
@@ -1053,7 +1044,6 @@ namespace KSNClass
         }
         private static string CheckDigit(string Sn)
         {
-            string s = null;
             int sn = 0;
             foreach (char cs in Sn)
             {
@@ -1062,20 +1052,18 @@ namespace KSNClass
                 sn = (sn << 1) ^ ic;
                 sn = sn & 15;
             }
-            s = (sn % iKeyMax).ToString();
-            return s;
+            return (sn % iKeyMax).ToString();
         }
         private static int BatchWeek(DateTime DT)
         {
-            int BW, BY, WN;
+            int BY, WN;
             BY = DT.Year;
             CultureInfo ci = CultureInfo.CurrentCulture;
             WN = ci.Calendar.GetWeekOfYear(DT, CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
-            BW = iProdMax * (BY % iProdMax) + WN;
-            return BW;
+            return iProdMax * (BY % iProdMax) + WN;
         }
 
-        static TextWriter ds = null;
+        static TextWriter LogWriter = null;
         static bool _isopen = false;
         static string LogEquipId = null;
         public static bool OpenLogFile()
@@ -1093,7 +1081,7 @@ namespace KSNClass
                 LogEquipId = "~";
             }
             InsureKsnDir(null);
-            ds = new StreamWriter(FullPath, true);
+            LogWriter = new StreamWriter(FullPath, true);
             _isopen = true;
             return true;
         }
@@ -1102,9 +1090,9 @@ namespace KSNClass
             if (!_isopen) OpenLogFile();
             if (_isopen)
             {
-                ds.Write(string.Format("{0},{1},{2}", DateTime.Now.ToString("G"), LogEquipId, str));
-                if (crlf) ds.Write("\r\n");
-                ds.Flush();
+                LogWriter.Write(string.Format("{0},{1},{2}", DateTime.Now.ToString("G"), LogEquipId, str));
+                if (crlf) LogWriter.Write("\r\n");
+                LogWriter.Flush();
             }
             return true;
         }
@@ -1113,8 +1101,8 @@ namespace KSNClass
             if (!_isopen) OpenLogFile();
             if (_isopen)
             {
-                ds.Write(string.Format("{0},{1},{2},{3},{4},{5},{6}\r\n", DateTime.Now.ToString("G"), LogEquipId, Program, Event, Product, SerialNumber, Details));
-                ds.Flush();
+                LogWriter.Write(string.Format("{0},{1},{2},{3},{4},{5},{6}\r\n", DateTime.Now.ToString("G"), LogEquipId, Program, Event, Product, SerialNumber, Details));
+                LogWriter.Flush();
             }
             return true;
         }
@@ -1122,7 +1110,7 @@ namespace KSNClass
         {
             if (_isopen)
             {
-                ds.Close();
+                LogWriter.Close();
                 _isopen = false;
             }
             return true;
@@ -1130,33 +1118,33 @@ namespace KSNClass
 
         public static void UpdateLogDataset(string DriveLetter)
         {
-            string[] a = Directory.GetFiles(GetKsnPath(DriveLetter));
-            if (a.Length == 0) return;
-            Array.Sort(a);
-            string OntoFile = Path.Combine(GetKsnPath(null), "LogIndex.ksn");
-            string[] b = new string[0];
-            if (File.Exists(OntoFile)) b = File.ReadAllLines(OntoFile);
-            using (StreamWriter os = new StreamWriter(OntoFile, true))
+            string[] files = Directory.GetFiles(GetKsnPath(DriveLetter));
+            if (files.Length == 0) return;
+            Array.Sort(files);
+            string IndexFile = Path.Combine(GetKsnPath(null), "LogIndex.ksn");
+            string[] IndexedFiles = new string[0];
+            if (File.Exists(IndexFile)) IndexedFiles = File.ReadAllLines(IndexFile);
+            using (StreamWriter writer = new StreamWriter(IndexFile, true))
             {
-                foreach (string f in a)
+                foreach (string fullname in files)
                 {
-                    string f1 = Path.GetFileName(f);
-                    if ((f1.Substring(0, 2) == "EQ" && f1.Substring(f1.IndexOf('_'), 5) == "_LOG_") || (f1.Substring(0, 4) == "LOG_"))
+                    string filename = Path.GetFileName(fullname);
+                    if ((filename.Substring(0, 2) == "EQ" && filename.Substring(filename.IndexOf('_'), 5) == "_LOG_") || (filename.Substring(0, 4) == "LOG_"))
                     {
-                        bool x = false;
-                        for (int i = 0; i < b.Length; i++)
+                        bool found = false;
+                        for (int i = 0; i < IndexedFiles.Length; i++)
                         {
-                            if (b[i] == f1)
+                            if (IndexedFiles[i] == filename)
                             {
-                                x = true;
+                                found = true;
                                 break;
                             }
                         }
-                        if (!x)
+                        if (!found)
                         {
-                            string ds = Path.Combine(GetKsnPath(null), "LogDataset.csv");
-                            File.AppendAllText(ds, File.ReadAllText(f));
-                            os.WriteLine(f1);
+                            string DatasetFile = Path.Combine(GetKsnPath(null), "LogDataset.csv");
+                            File.AppendAllText(DatasetFile, File.ReadAllText(fullname));
+                            writer.WriteLine(filename);
                         }
                     }
                 }
