@@ -420,8 +420,8 @@ namespace KSNClass
         public static bool IsMasterKsnAvail()
         {
             // Find any instances of KSN Master flash drive in operation
-            List<FlashDrive> fds = FlashDriveCollection = GetFlashDrives();
-            foreach (FlashDrive fd in fds)
+            FlashDriveCollection = GetFlashDrives();
+            foreach (FlashDrive fd in FlashDriveCollection)
             {
                 if (IsFlashKsn(fd.DriveLetter))
                 {
